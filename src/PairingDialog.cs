@@ -48,7 +48,6 @@ internal sealed class PairingDialog : Form
             BackColor = System.Drawing.Color.FromArgb(30, 41, 59),
             ForeColor = System.Drawing.Color.White,
             BorderStyle = BorderStyle.FixedSingle,
-            PlaceholderText = "ABCD-1234",
             MaxLength = 9,
         };
         // Blocks everything except letters, digits, '-' and backspace (8); pasted text bypasses
