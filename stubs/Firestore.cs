@@ -87,7 +87,7 @@ public sealed class DocumentReference
     {
         string s => new JsonObject { ["stringValue"] = s },
         bool b => new JsonObject { ["booleanValue"] = b },
-        int or long => new JsonObject { ["integerValue"] = Convert.ToString(value, CultureInfo.InvariantCulture) },
+        long l => new JsonObject { ["integerValue"] = l.ToString(CultureInfo.InvariantCulture) },
         double d => new JsonObject { ["doubleValue"] = d },
         Timestamp t => new JsonObject { ["timestampValue"] = t.ToString() },
         System.Collections.IEnumerable list => new JsonObject
