@@ -63,7 +63,7 @@ internal static class Rules
                 "고사양 게임 중 재부팅된다면 파워 용량을 확인하세요.",
                 "이벤트 뷰어에서 41 이전 로그를 확인하세요."
             }),
-        new DetectionRule("System", "BugCheck", 1001,
+        new DetectionRule("System", "Microsoft-Windows-WER-SystemErrorReporting", 1001,
             "0x00000050", "블루스크린",
             "드라이버 충돌 또는 메모리 문제 가능성", "HIGH",
             new List<string>

@@ -35,7 +35,7 @@ internal sealed class FirestoreUploader
     /// EventRecordId를 문서 ID로 사용해 중복을 차단한다.
     /// 이미 존재하면 false 반환, 신규 업로드 시 true 반환.
     /// </summary>
-    public async Task<bool> UploadAsync(ErrorLogEntry entry)
+    public async Task<bool> UploadAsync(ErrorLogEntry entry, CancellationToken cancellationToken = default)
     {
         // The "agent_" prefix plus EventRecordId makes the document ID deterministic, so the same
         // event always maps to the same document.
@@ -44,7 +44,7 @@ internal sealed class FirestoreUploader
 
         // Check-then-set is two round trips, not atomic; two concurrent uploads of one record can
         // both see it missing, and SetAsync then overwrites with the same data.
-        var existing = await docRef.GetSnapshotAsync();
+        var existing = await docRef.GetSnapshotAsync(cancellationToken);
         if (existing.Exists)
             return false;
 
@@ -63,7 +63,7 @@ internal sealed class FirestoreUploader
 
         // Exceptions from here or the snapshot read are not caught; UploadQueue counts them as
         // failures.
-        await docRef.SetAsync(data);
+        await docRef.SetAsync(data, cancellationToken: cancellationToken);
         return true;
     }
 

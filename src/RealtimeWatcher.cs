@@ -28,10 +28,10 @@ internal sealed class RealtimeWatcher : IDisposable
                 var query   = new EventLogQuery(logName, PathType.LogName, xpath);
                 var watcher = new EventLogWatcher(query);
                 watcher.EventRecordWritten += OnEventRecordWritten;
+                _watchers.Add(watcher);
                 // Enabling starts delivery on a thread-pool thread; the handler must not block and
                 // the watcher is kept so it can be disposed.
                 watcher.Enabled = true;
-                _watchers.Add(watcher);
                 AppLogger.Info($"실시간 감시 시작: {logName}");
             }
             catch (UnauthorizedAccessException)

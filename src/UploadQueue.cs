@@ -30,11 +30,12 @@ internal sealed class UploadQueue : IAsyncDisposable
     {
         await foreach (var entry in _channel.Reader.ReadAllAsync(_cts.Token).ConfigureAwait(false))
         {
+            _cts.Token.ThrowIfCancellationRequested();
             // Per-entry catch keeps one failed upload from ending the loop; failed entries are not
             // retried.
             try
             {
-                bool uploaded = await _uploader.UploadAsync(entry).ConfigureAwait(false);
+                bool uploaded = await _uploader.UploadAsync(entry, _cts.Token).ConfigureAwait(false);
                 if (uploaded)
                 {
                     _stats.RecordUpload(entry.ErrorCode, entry.CreatedAt);

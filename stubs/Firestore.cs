@@ -44,12 +44,16 @@ public sealed class DocumentReference
 
     public CollectionReference Collection(string path) => new(Path.Combine(_path, path));
 
-    public Task<DocumentSnapshot> GetSnapshotAsync() =>
-        Task.FromResult(new DocumentSnapshot(File.Exists(FilePath) ? Read() : null));
+    public Task<DocumentSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(new DocumentSnapshot(File.Exists(FilePath) ? Read() : null));
+    }
 
     /// <summary>Replaces the whole document.</summary>
-    public Task SetAsync(object documentData)
+    public Task SetAsync(object documentData, CancellationToken cancellationToken = default)
     {
+        cancellationToken.ThrowIfCancellationRequested();
         Write((IDictionary<string, object>)documentData);
         return Task.CompletedTask;
     }

@@ -32,6 +32,8 @@ public class EventLogTests : TestHome
         Assert.Equal(7, System.Text.RegularExpressions.Regex.Matches(Rules.BuildXPath("System"), "Provider").Count);
         Assert.Equal("", Rules.BuildXPath("Application"));
         Assert.Equal("Disk Error 51", Rules.Match("DISK", 51)?.ErrorCode);
+        // Windows logs a blue screen as event 1001 of the error-reporting provider.
+        Assert.Equal("블루스크린", Rules.Match("Microsoft-Windows-WER-SystemErrorReporting", 1001)?.ErrorType);
         Assert.Null(Rules.Match("disk", 41));
     }
 
