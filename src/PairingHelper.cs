@@ -20,21 +20,21 @@ internal static class PairingHelper
 
         // Each check below passes when its field is missing or of another type: no expiresAt means
         // no expiry, and no used flag means unused.
-        var d = snap.ToDictionary();
+        var data = snap.ToDictionary();
 
         // 만료 검사
-        if (d.TryGetValue("expiresAt", out var expObj) && expObj is Timestamp expTs)
+        if (data.TryGetValue("expiresAt", out var expObj) && expObj is Timestamp expTs)
         {
             if (DateTime.UtcNow > expTs.ToDateTime())
                 throw new InvalidOperationException("만료된 코드입니다. 앱에서 새 코드를 생성하세요.");
         }
 
         // 이미 사용됨 검사
-        if (d.TryGetValue("used", out var usedObj) && usedObj is true)
+        if (data.TryGetValue("used", out var usedObj) && usedObj is true)
             throw new InvalidOperationException("이미 사용된 코드입니다. 앱에서 새 코드를 생성하세요.");
 
         // Throws rather than registering a device under an empty user path.
-        var userId = d.TryGetValue("userId", out var uObj) && uObj is string uid && !string.IsNullOrEmpty(uid)
+        var userId = data.TryGetValue("userId", out var uObj) && uObj is string uid && !string.IsNullOrEmpty(uid)
             ? uid
             : throw new InvalidOperationException("코드의 userId가 유효하지 않습니다.");
 
