@@ -128,14 +128,14 @@ internal static class Rules
     public static string BuildXPath(string logName)
     {
         // Distinct removes duplicate clauses when several rules share a provider and id.
-        var ids = All
+        var clauses = All
             .Where(r => string.Equals(r.LogName, logName, StringComparison.OrdinalIgnoreCase))
             .Select(r => $"(Provider[@Name='{r.ProviderName}'] and EventID={r.EventId})")
             .Distinct()
             .ToList();
         // An empty string means no rule targets this log, and callers should not subscribe with
         // it.
-        return ids.Count == 0 ? "" : $"*[System[{string.Join(" or ", ids)}]]";
+        return clauses.Count == 0 ? "" : $"*[System[{string.Join(" or ", clauses)}]]";
     }
 
     /// <summary>
