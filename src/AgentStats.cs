@@ -44,9 +44,9 @@ internal sealed class AgentStats
         StatsChanged?.Invoke();
     }
 
-    public void SetWatching(bool v)
+    public void SetWatching(bool watching)
     {
-        _isWatching = v;
+        _isWatching = watching;
         StatsChanged?.Invoke();
     }
 }
